@@ -1,0 +1,5 @@
+namespace Vortex.Modules.Chats;
+
+public class Class1
+{
+}

@@ -1,0 +1,8 @@
+namespace Vortex.Modules.Chats.Domain;
+
+public enum ChatType
+{
+    Personal,
+    Group,
+    Favorites
+}
