@@ -7,6 +7,7 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats;
 using SixLabors.ImageSharp.Processing;
 using Vortex.Modules.Chats.Application.Chats.Create;
+using Vortex.Modules.Chats.Application.Messages.Delete;
 using Vortex.Modules.Chats.Domain;
 using Vortex.Modules.Chats.Application.Abstractions;
 using Vortex.Modules.Identity.Domain;
@@ -252,11 +253,16 @@ public sealed class ChatsController : ControllerBase
     public async Task<IActionResult> ClearChat(
         Guid id,
         [FromServices] IChatRepository chatRepository,
+        [FromServices] IMessageRepository messageRepository,
         [FromServices] IChatsUnitOfWork uow,
         CancellationToken ct)
     {
         var chat = await chatRepository.GetByIdAsync(id, ct);
         if (chat == null || !chat.Members.Any(m => m.UserId == _userContext.UserId)) return NotFound();
+
+        // Every message of the chat is hidden for the caller only.
+        var messages = await messageRepository.GetChatMessagesAsync(id, int.MaxValue, 0, ct);
+        await _sender.Send(new DeleteMessagesCommand(id, _userContext.UserId, messages.Select(m => m.Id).ToList(), false), ct);
 
         return Ok(new { Message = "Cleared" });
     }
@@ -337,7 +343,7 @@ public sealed class ChatsController : ControllerBase
         var uploadsPath = Path.Combine(Directory.GetCurrentDirectory(), "uploads", "avatars");
         if (!Directory.Exists(uploadsPath)) Directory.CreateDirectory(uploadsPath);
 
-        IImageFormat format;
+        IImageFormat? format;
         try
         {
             using var detectStream = avatar.OpenReadStream();
@@ -347,6 +353,8 @@ public sealed class ChatsController : ControllerBase
         {
             return BadRequest("Unsupported image format");
         }
+        // ImageSharp 2 answers null, rather than throwing, for a stream it can't read.
+        if (format is null) return BadRequest("Unsupported image format");
 
         var extension = Path.GetExtension(avatar.FileName).TrimStart('.');
         if (!format.FileExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase))
@@ -513,3 +521,9 @@ public sealed class ChatsController : ControllerBase
         };
     }
 }
+
+public sealed record CreateChatRequest(string Name, ChatType Type, List<Guid> MemberIds);
+public sealed record CreatePersonalChatRequest(Guid UserId);
+public sealed record CreateGroupChatRequest(string Name, List<Guid> MemberIds);
+public sealed record UpdateChatRequest(string? Name, string? Description);
+public sealed record AddMembersRequest(List<Guid> UserIds);

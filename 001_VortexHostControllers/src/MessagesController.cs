@@ -323,3 +323,13 @@ public sealed class MessagesController : ControllerBase
         return Ok(result.Value);
     }
 }
+
+public sealed record SendMessageRequest(
+    string Content,
+    string? Type,
+    List<AttachmentDto>? Attachments = null,
+    Guid? ReplyToId = null,
+    string? Quote = null,
+    Guid? ForwardedFromId = null);
+
+public sealed record AttachmentDto(string Type, string Url, string? FileName, long? FileSize);

@@ -128,6 +128,8 @@ public sealed class UsersController : ControllerBase
             // again from the start.
             using var stream = file.OpenReadStream();
             var format = await SixLabors.ImageSharp.Image.DetectFormatAsync(stream, ct);
+            // ImageSharp 2 answers null, rather than throwing, for a stream it can't read.
+            if (format is null) return null;
             var ext = Path.GetExtension(file.FileName);
             // The client's extension is kept only when it matches the detected format,
             // case-insensitively. A PNG sent as "a.PNG" keeps ".PNG"; a PNG named "a.jpg" gets the

@@ -12,7 +12,8 @@ using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.Tokens;
 using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.Mvc;
-using Vortex.Modules.Chats.Presentation.Hubs;
+using Vortex.Modules.Chats;
+using Vortex.Modules.Chats.Infrastructure.SignalR;
 using Vortex.Shared.Kernel;
 using Vortex.SignalR.Groups;
 using Vortex.SignalR.Connections;
@@ -358,6 +359,8 @@ builder.Services.AddScoped<IGroupSecurityService, GroupSecurityService>();
 
 var app = builder.Build();
 
+await app.Services.EnsureTablesCreatedAsync();
+
 // Runs first so that the scheme and client IP taken from proxy headers are in place before the
 // HTTPS check and rate limiting below.
 app.UseForwardedHeaders(new ForwardedHeadersOptions
@@ -397,6 +400,12 @@ app.Use((context, next) =>
 // authenticated user.
 app.UseRateLimiter();
 
+// The upload endpoints save under the working directory's "uploads" folder and hand out
+// /uploads/... addresses.
+var uploadsPath = Path.Combine(Directory.GetCurrentDirectory(), "uploads");
+Directory.CreateDirectory(uploadsPath);
+app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(uploadsPath), RequestPath = "/uploads" });
+
 if (app.Environment.IsProduction())
 {
     app.UseCors(policyName: "prod-cors");
@@ -414,7 +423,7 @@ app.MapGet("/debug/origins", () => Results.Ok(new
 {
     origins = builder.Configuration.GetSection("Dev_Origins").Get<string[]>()
 }));
-app.MapHub<ChatsHub>("/chats");
+app.MapHub<ChatHub>("/chats");
 app.MapControllers();
 
 // Registered after the endpoints are mapped, this handler sits late in the pipeline and so wraps

@@ -10,6 +10,7 @@ public sealed class Chat : AggregateRoot<Guid>
     public ChatType Type { get; private set; } = default!;
     public string? Name { get; private set; }
     public string? Avatar { get; private set; }
+    public string? Description { get; private set; }
 
     public DateTime CreatedAt { get; private set; }
 
@@ -49,9 +50,9 @@ public sealed class Chat : AggregateRoot<Guid>
     /// Unlike the typed factories, the caller picks the type, so a personal chat can be given a
     /// name here.
     /// </summary>
-    public static Chat Create(string? name, ChatType type, string? avatar = null)
+    public static Chat Create(string? name, ChatType type, string? avatar = null, string? description = null)
     {
-        var chat = new Chat(Guid.NewGuid(), type, name, avatar);
+        var chat = new Chat(Guid.NewGuid(), type, name, avatar) { Description = description };
         chat.RaiseDomainEvent(new ChatCreatedDomainEvent(chat));
         return chat;
     }
@@ -81,7 +82,8 @@ public sealed class Chat : AggregateRoot<Guid>
     }
 
     public void UpdateName(string name) => Name = name;
-    public void UpdateAvatar(string avatarUrl) => Avatar = avatarUrl;
+    public void UpdateDescription(string description) => Description = description;
+    public void UpdateAvatar(string? avatarUrl) => Avatar = avatarUrl;
 }
 
 public sealed class ChatMember : Entity<Guid>

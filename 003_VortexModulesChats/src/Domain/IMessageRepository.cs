@@ -8,8 +8,14 @@ namespace Vortex.Modules.Chats.Domain;
 public interface IMessageRepository
 {
     void Add(Message message);
-    Task<Message> GetByIdAsync(Guid id, CancellationToken cancellationToken);
-    Task<List<Message>> GetChatMessagesAsync(Guid chatId, int limit, int offset, CancellationToken cancellationToken);
+    /// <summary>
+    /// Handlers treat null as an unknown id and skip it.
+    /// </summary>
+    Task<Message?> GetByIdAsync(Guid id, CancellationToken cancellationToken);
+    /// <summary>
+    /// Pages a chat's messages newest first; pageNumber counts from 0.
+    /// </summary>
+    Task<List<Message>> GetChatMessagesAsync(Guid chatId, int pageSize, int pageNumber, CancellationToken ct);
     /// <summary>
     /// A null chatId searches every chat; a value limits results to that chat.
     /// </summary>

@@ -20,6 +20,10 @@ public sealed class Message : AggregateRoot<Guid>
     public bool IsDeleted { get; private set; }
 
     public Guid? ForwardedFromId { get; private set; }
+
+    public Guid? StoryId { get; private set; }
+    public string? StoryMediaUrl { get; private set; }
+    public string? StoryMediaType { get; private set; }
     
     public IReadOnlyCollection<Media> Media => _media.AsReadOnly();
     public IReadOnlyCollection<ReadReceipt> ReadBy => _readBy.AsReadOnly();
@@ -31,7 +35,10 @@ public sealed class Message : AggregateRoot<Guid>
 
     public IReadOnlyCollection<Guid> DeletedByUsers => _deletedByUsers.AsReadOnly();
     private readonly List<Guid> _deletedByUsers = new List<Guid>();
-    private Message(Guid id, Guid chatId, Guid senderId, string? content, string type, Guid? replyToId = null, string? quote = null, Guid? forwardedFromId = null) : base(id)
+    // EF Core: loading a stored message raises no event.
+    private Message() : base(Guid.Empty) { }
+
+    private Message(Guid id, Guid chatId, Guid senderId, string? content, string type, Guid? replyToId = null, string? quote = null, Guid? forwardedFromId = null, Guid? storyId = null, string? storyMediaUrl = null, string? storyMediaType = null) : base(id)
     {
         ChatId = chatId;
         SenderId = senderId;
@@ -40,6 +47,9 @@ public sealed class Message : AggregateRoot<Guid>
         ReplyToId = replyToId;
         Quote = quote;
         ForwardedFromId = forwardedFromId;
+        StoryId = storyId;
+        StoryMediaUrl = storyMediaUrl;
+        StoryMediaType = storyMediaType;
         CreatedAt = DateTime.UtcNow;
         
         // Raised before any media is attached, so the event handler must reload the message to see
@@ -47,9 +57,9 @@ public sealed class Message : AggregateRoot<Guid>
         RaiseDomainEvent(new MessageSentDomainEvent(Id, ChatId, SenderId, Content));
     }
 
-    public static Message Create(Guid chatId, Guid senderId, string? content, string type, Guid? replyToId = null, string? quote = null, Guid? forwardedFromId = null)
+    public static Message Create(Guid chatId, Guid senderId, string? content, string type, Guid? replyToId = null, string? quote = null, Guid? forwardedFromId = null, Guid? storyId = null, string? storyMediaUrl = null, string? storyMediaType = null)
     {
-        return new Message(Guid.NewGuid(), chatId, senderId, content, type, replyToId, quote, forwardedFromId);
+        return new Message(Guid.NewGuid(), chatId, senderId, content, type, replyToId, quote, forwardedFromId, storyId, storyMediaUrl, storyMediaType);
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using MediatR;
 using Microsoft.AspNetCore.SignalR;
+using Vortex.Modules.Chats.Application.Abstractions;
 using Vortex.Modules.Chats.Domain;
 using Vortex.Modules.Chats.Infrastructure.SignalR;
 using Vortex.Shared.Kernel;

@@ -2,6 +2,10 @@ using Vortex.Shared.Kernel;
 
 namespace Vortex.Modules.Chats.Application.Messages.Delete;
 
+/// <summary>
+/// Carries the chat, the requesting user, the target message ids and whether removal applies to
+/// every participant.
+/// </summary>
 public sealed record DeleteMessagesCommand(
     Guid ChatId, 
     Guid UserId, 

@@ -14,9 +14,13 @@ public sealed class DeleteMessagesCommandHandler(
 {
     public async Task<Result> Handle(DeleteMessagesCommand request, CancellationToken cancellationToken)
     {
+        var deletedIds = new List<Guid>();
+
         foreach (var id in request.MessageIds)
         {
             var message = await messageRepository.GetByIdAsync(id, cancellationToken);
+            // Unknown ids and messages from another chat are skipped silently, so a foreign id
+            // cannot touch other chats.
             if (message == null || message.ChatId != request.ChatId) continue;
 
             if (request.DeleteForAll)
@@ -25,6 +29,7 @@ public sealed class DeleteMessagesCommandHandler(
                 if (message.SenderId == request.UserId)
                 {
                     message.Delete();
+                    deletedIds.Add(id);
                 }
             }
             else
@@ -37,8 +42,9 @@ public sealed class DeleteMessagesCommandHandler(
 
         if (request.DeleteForAll)
         {
+            // Only the ids really deleted are broadcast; the list may be empty if nothing qualified.
             await hubContext.Clients.Group(request.ChatId.ToString())
-                .SendAsync("messages_deleted", new { chatId = request.ChatId, messageIds = request.MessageIds, deleteForAll = true });
+                .SendAsync("messages_deleted", new { chatId = request.ChatId, messageIds = deletedIds, deleteForAll = true });
         }
         else
         {

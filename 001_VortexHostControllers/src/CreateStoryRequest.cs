@@ -1,7 +1,0 @@
-namespace Vortex.Host.Controllers;
-
-public sealed record CreateStoryRequest(
-    string Type,
-    string? MediaUrl,
-    string? Content,
-    string? BgColor);

@@ -1,0 +1,5 @@
+using Vortex.Shared.Kernel;
+
+namespace Vortex.Modules.Chats.Application.Messages.React;
+
+public sealed record AddReactionCommand(Guid MessageId, Guid UserId, string Emoji, Guid ChatId) : ICommand;

@@ -1,0 +1,28 @@
+using System.Collections.Concurrent;
+
+namespace Vortex.SignalR.Connections;
+
+public interface IConnectionTracker
+{
+    void Add(Guid userId, string connectionId);
+    void Remove(Guid userId, string connectionId);
+}
+
+/// <summary>
+/// The open hub connections of each user.
+/// </summary>
+public sealed class ConnectionTracker : IConnectionTracker
+{
+    private readonly ConcurrentDictionary<Guid, ConcurrentDictionary<string, byte>> _connections = new();
+
+    public void Add(Guid userId, string connectionId) =>
+        _connections.GetOrAdd(userId, _ => new())[connectionId] = 0;
+
+    public void Remove(Guid userId, string connectionId)
+    {
+        if (_connections.TryGetValue(userId, out var connections))
+        {
+            connections.TryRemove(connectionId, out _);
+        }
+    }
+}
