@@ -1,0 +1,153 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using FluentAssertions;
+
+namespace Vortex.Modules.Chats.UnitTests;
+
+[Collection("program")]
+public class StoriesTests(ProgramFixture program)
+{
+    private async Task<(TestUser Owner, TestUser Friend, Guid StoryId)> StoryAsync()
+    {
+        var owner = await program.RegisterAsync();
+        var friend = await program.RegisterAsync();
+        await friend.Client.PostAsJsonAsync("/api/friends/request", new { friendId = owner.Id }).OkJson();
+        var request = (await owner.Client.GetAsync("/api/friends/requests").OkJson())[0].GetProperty("id").GetGuid();
+        await owner.Client.PostAsync($"/api/friends/{request}/accept", null).OkJson();
+        var story = await owner.Client.PostAsJsonAsync("/api/stories", new { type = "text", content = "My day", bgColor = "#fff" }).OkJson();
+        return (owner, friend, story.GetProperty("id").GetGuid());
+    }
+
+    private static async Task<JsonElement> PersonalChatMessagesAsync(TestUser user, Guid with)
+    {
+        var chats = await user.Client.GetAsync("/api/chats").OkJson();
+        var chat = chats.EnumerateArray().Single(c => c.GetProperty("type").GetString() == "personal"
+            && c.GetProperty("members").EnumerateArray().Any(m => m.GetProperty("userId").GetGuid() == with));
+        return await user.Client.GetAsync($"/api/messages/chat/{chat.GetProperty("id").GetGuid()}").OkJson();
+    }
+
+    [Fact]
+    public async Task Create_ShowsAmongTheAuthorsStories()
+    {
+        var (owner, _, storyId) = await StoryAsync();
+
+        var mine = await owner.Client.GetAsync($"/api/stories/user/{owner.Id}").OkJson();
+
+        var story = mine.GetProperty("stories").EnumerateArray().Single();
+        story.GetProperty("id").GetGuid().Should().Be(storyId);
+        (story.GetProperty("expiresAt").GetDateTime() - story.GetProperty("createdAt").GetDateTime()).Should().Be(TimeSpan.FromHours(24));
+    }
+
+    [Fact]
+    public async Task List_ShowsFriendsStoriesButNotStrangers()
+    {
+        var (owner, friend, storyId) = await StoryAsync();
+        var stranger = await program.RegisterAsync();
+
+        var friendsView = await friend.Client.GetAsync("/api/stories").OkJson();
+        var strangersView = await stranger.Client.GetAsync("/api/stories").OkJson();
+
+        var group = friendsView.EnumerateArray().Single(g => g.GetProperty("user").GetProperty("id").GetGuid() == owner.Id);
+        group.GetProperty("stories")[0].GetProperty("id").GetGuid().Should().Be(storyId);
+        group.GetProperty("hasUnviewed").GetBoolean().Should().BeTrue();
+        strangersView.GetArrayLength().Should().Be(0);
+    }
+
+    [Fact]
+    public async Task UserStories_OfAnUnknownUser_IsNotFound()
+    {
+        var (_, friend, _) = await StoryAsync();
+
+        (await friend.Client.GetAsync($"/api/stories/user/{Guid.NewGuid()}").Status()).Should().Be(404);
+    }
+
+    [Fact]
+    public async Task View_TellsTheOwnerOnce()
+    {
+        var (owner, friend, storyId) = await StoryAsync();
+        await using var hub = await program.ConnectAsync(owner, "story_viewed");
+
+        await friend.Client.PostAsync($"/api/stories/{storyId}/view", null).OkJson();
+        await friend.Client.PostAsync($"/api/stories/{storyId}/view", null).OkJson();
+
+        var viewed = await hub.WaitForAsync("story_viewed", e => e.GetProperty("storyId").GetGuid() == storyId);
+        viewed.GetProperty("viewerId").GetGuid().Should().Be(friend.Id);
+        var mine = await owner.Client.GetAsync($"/api/stories/user/{owner.Id}").OkJson();
+        mine.GetProperty("stories")[0].GetProperty("viewersCount").GetInt32().Should().Be(1);
+    }
+
+    [Fact]
+    public async Task Viewers_AreForTheOwnerOnly()
+    {
+        var (owner, friend, storyId) = await StoryAsync();
+        await friend.Client.PostAsync($"/api/stories/{storyId}/view", null).OkJson();
+
+        var viewers = await owner.Client.GetAsync($"/api/stories/{storyId}/viewers").OkJson();
+
+        viewers.EnumerateArray().Select(v => v.GetProperty("id").GetGuid()).Should().Equal(friend.Id);
+        (await friend.Client.GetAsync($"/api/stories/{storyId}/viewers").Status()).Should().Be(403);
+    }
+
+    [Fact]
+    public async Task React_SendsTheOwnerAMessageThenReactsOnIt()
+    {
+        var (owner, friend, storyId) = await StoryAsync();
+
+        await friend.Client.PostAsJsonAsync($"/api/stories/{storyId}/reaction", new { emoji = "🔥" }).OkJson();
+        await friend.Client.PostAsJsonAsync($"/api/stories/{storyId}/reaction", new { emoji = "❤" }).OkJson();
+
+        var message = (await PersonalChatMessagesAsync(owner, friend.Id)).EnumerateArray().Single();
+        message.GetProperty("content").GetString().Should().Be("🔥");
+        message.GetProperty("storyId").GetGuid().Should().Be(storyId);
+        message.GetProperty("quote").GetString().Should().Be("My day");
+        message.GetProperty("reactions").EnumerateArray().Select(r => r.GetProperty("emoji").GetString()).Should().Equal("❤");
+    }
+
+    [Fact]
+    public async Task RemoveReaction_TakesItOffTheStory()
+    {
+        var (owner, friend, storyId) = await StoryAsync();
+        await friend.Client.PostAsJsonAsync($"/api/stories/{storyId}/reaction", new { emoji = "🔥" }).OkJson();
+
+        await friend.Client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"/api/stories/{storyId}/reaction") { Content = JsonContent.Create(new { emoji = "🔥" }) }).OkJson();
+
+        var mine = await owner.Client.GetAsync($"/api/stories/user/{owner.Id}").OkJson();
+        mine.GetProperty("stories")[0].GetProperty("reactions").GetArrayLength().Should().Be(0);
+    }
+
+    [Fact]
+    public async Task Reply_SendsTheOwnerAMessageAboutTheStory()
+    {
+        var (owner, friend, storyId) = await StoryAsync();
+
+        await friend.Client.PostAsJsonAsync($"/api/stories/{storyId}/reply", new { content = "Nice!" }).OkJson();
+
+        var message = (await PersonalChatMessagesAsync(owner, friend.Id)).EnumerateArray().Single();
+        message.GetProperty("content").GetString().Should().Be("Nice!");
+        message.GetProperty("storyId").GetGuid().Should().Be(storyId);
+    }
+
+    [Fact]
+    public async Task Replies_AreForTheOwnerOnly()
+    {
+        var (owner, friend, storyId) = await StoryAsync();
+        await friend.Client.PostAsJsonAsync($"/api/stories/{storyId}/reply", new { content = "Nice!" }).OkJson();
+
+        var replies = await owner.Client.GetAsync($"/api/stories/{storyId}/replies").OkJson();
+
+        replies.EnumerateArray().Select(r => r.GetProperty("content").GetString()).Should().Equal("Nice!");
+        (await friend.Client.GetAsync($"/api/stories/{storyId}/replies").Status()).Should().Be(403);
+    }
+
+    [Fact]
+    public async Task Delete_IsForTheOwnerOnly()
+    {
+        var (owner, friend, storyId) = await StoryAsync();
+        await friend.Client.PostAsync($"/api/stories/{storyId}/view", null).OkJson();
+
+        (await friend.Client.DeleteAsync($"/api/stories/{storyId}").Status()).Should().Be(403);
+        await owner.Client.DeleteAsync($"/api/stories/{storyId}").OkJson();
+
+        (await owner.Client.DeleteAsync($"/api/stories/{storyId}").Status()).Should().Be(404);
+    }
+}
