@@ -21,7 +21,7 @@ public sealed class LoginUserCommandHandler(
     public async Task<Result<string>> Handle(LoginUserCommand request, CancellationToken cancellationToken)
     {
         var user = await userRepository.GetByUsernameAsync(request.Username, cancellationToken);
-        if (user == null || request.Password == null ||
+        if (user == null ||
             passwordHasher.VerifyHashedPassword(user, user.PasswordHash, request.Password) == PasswordVerificationResult.Failed)
         {
             return Result.Failure<string>(InvalidCredentials);
