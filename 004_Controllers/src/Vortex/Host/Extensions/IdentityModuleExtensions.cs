@@ -1,8 +1,5 @@
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.EntityFrameworkCore.Storage;
-using Vortex.Modules.Chats.Infrastructure.Persistence;
 using Vortex.Modules.Chats.Application.Abstractions;
 using Vortex.Modules.Identity.Application.Abstractions;
 using Vortex.Modules.Identity.Domain;
@@ -28,26 +25,5 @@ public static class IdentityModuleExtensions
         services.AddMediatR(config => config.RegisterServicesFromAssembly(typeof(IdentityModuleExtensions).Assembly));
 
         return services;
-    }
-
-    /// <summary>
-    /// Creates the database and each context's tables when they are missing. Both contexts share
-    /// one database, where EnsureCreated would create only the first context's tables.
-    /// </summary>
-    public static async Task EnsureTablesCreatedAsync(this IServiceProvider services)
-    {
-        using var scope = services.CreateScope();
-        DbContext[] contexts = [scope.ServiceProvider.GetRequiredService<IdentityDbContext>(), scope.ServiceProvider.GetRequiredService<ChatsDbContext>()];
-        foreach (var context in contexts)
-        {
-            var creator = context.GetService<IRelationalDatabaseCreator>();
-            if (!await creator.ExistsAsync()) await creator.CreateAsync();
-
-            var table = context.Model.GetEntityTypes().First().GetTableName();
-            var exists = await context.Database
-                .SqlQuery<bool>($"SELECT EXISTS (SELECT 1 FROM information_schema.tables WHERE table_name = {table}) AS \"Value\"")
-                .SingleAsync();
-            if (!exists) await creator.CreateTablesAsync();
-        }
     }
 }
