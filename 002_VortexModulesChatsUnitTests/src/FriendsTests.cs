@@ -6,13 +6,18 @@ namespace Vortex.Modules.Chats.UnitTests;
 [Collection("program")]
 public class FriendsTests(ProgramFixture program)
 {
+    public static async Task<Guid> RequestAsync(TestUser sender, TestUser receiver)
+    {
+        await sender.Client.PostAsJsonAsync("/api/friends/request", new { friendId = receiver.Id }).OkJson();
+        var incoming = await receiver.Client.GetAsync("/api/friends/requests").OkJson();
+        return incoming[0].GetProperty("id").GetGuid();
+    }
+
     private async Task<(TestUser Sender, TestUser Receiver, Guid RequestId)> RequestAsync()
     {
         var sender = await program.RegisterAsync();
         var receiver = await program.RegisterAsync();
-        await sender.Client.PostAsJsonAsync("/api/friends/request", new { friendId = receiver.Id }).OkJson();
-        var incoming = await receiver.Client.GetAsync("/api/friends/requests").OkJson();
-        return (sender, receiver, incoming[0].GetProperty("id").GetGuid());
+        return (sender, receiver, await RequestAsync(sender, receiver));
     }
 
     private static async Task<string?> StatusAsync(TestUser user, Guid other) =>

@@ -11,8 +11,7 @@ public class StoriesTests(ProgramFixture program)
     {
         var owner = await program.RegisterAsync();
         var friend = await program.RegisterAsync();
-        await friend.Client.PostAsJsonAsync("/api/friends/request", new { friendId = owner.Id }).OkJson();
-        var request = (await owner.Client.GetAsync("/api/friends/requests").OkJson())[0].GetProperty("id").GetGuid();
+        var request = await FriendsTests.RequestAsync(friend, owner);
         await owner.Client.PostAsync($"/api/friends/{request}/accept", null).OkJson();
         var story = await owner.Client.PostAsJsonAsync("/api/stories", new { type = "text", content = "My day", bgColor = "#fff" }).OkJson();
         return (owner, friend, story.GetProperty("id").GetGuid());
