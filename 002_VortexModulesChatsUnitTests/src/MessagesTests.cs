@@ -28,6 +28,19 @@ public class MessagesTests(ProgramFixture program)
     }
 
     [Fact]
+    public async Task Send_ReachesAMemberConnectedBeforeTheChatWasMade()
+    {
+        var owner = await program.RegisterAsync();
+        var other = await program.RegisterAsync();
+        await using var hub = await program.ConnectAsync(other, "new_message");
+        var chatId = await ChatsTests.CreateGroupAsync(owner, other);
+
+        var id = await ChatsTests.SendAsync(owner, chatId, "already here");
+
+        (await hub.WaitForAsync("new_message")).GetProperty("id").GetGuid().Should().Be(id.GetGuid());
+    }
+
+    [Fact]
     public async Task Send_ToAChatOneIsNotInOrNoChat_IsRefused()
     {
         var owner = await program.RegisterAsync();

@@ -57,6 +57,9 @@ public sealed class ProgramFixture : WebApplicationFactory<Program>
             connection.On<JsonElement>(name, payload => listener.Receive(name, payload));
         }
         await connection.StartAsync();
+        // The hub answers a call only after its OnConnectedAsync, so this round trip (a reaction
+        // to no message, which changes nothing) returns once the connection is in its chats' groups.
+        await connection.InvokeAsync<JsonElement>("RemoveReaction", Guid.NewGuid(), Guid.NewGuid(), "");
         return listener;
     }
 

@@ -6,6 +6,7 @@ public interface IConnectionTracker
 {
     void Add(Guid userId, string connectionId);
     void Remove(Guid userId, string connectionId);
+    IReadOnlyCollection<string> GetConnections(Guid userId);
 }
 
 /// <summary>
@@ -25,4 +26,7 @@ public sealed class ConnectionTracker : IConnectionTracker
             connections.TryRemove(connectionId, out _);
         }
     }
+
+    public IReadOnlyCollection<string> GetConnections(Guid userId) =>
+        _connections.TryGetValue(userId, out var connections) ? connections.Keys.ToList() : [];
 }
