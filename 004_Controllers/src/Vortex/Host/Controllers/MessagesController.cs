@@ -16,6 +16,11 @@ namespace Vortex.Host.Controllers;
 [Route("api/messages")]
 public sealed partial class MessagesController : ControllerBase
 {
+    // Served from /uploads under these extensions, an upload would be a page or script that the
+    // browser runs, so it is stored as plain text instead.
+    private static readonly HashSet<string> ActiveContentExtensions = new(StringComparer.OrdinalIgnoreCase)
+        { ".htm", ".html", ".xht", ".xhtml", ".svg", ".svgz", ".xml", ".xsl", ".xslt", ".js", ".mjs", ".hta", ".htc", ".mht", ".mhtml" };
+
     [HttpGet("chat/{chatId:guid}")]
     public async Task<IActionResult> GetMessages(
         Guid chatId,
@@ -46,7 +51,7 @@ public sealed partial class MessagesController : ControllerBase
     public async Task<IActionResult> SendMessage(Guid chatId, [FromBody] SendMessageRequest request)
     {
         int userId = GetCurrentUserId();
-        Result<int> result = await ChatService.SendMessageAsync(chatId, userId, request.Content, request.Type ?? "text", request.Attachments, request.ReplyToId);
+        Result<int> result = await ChatService.SendMessageAsync(chatId, userId, request.Content, request.Type ?? "text", request.Attachments, request.ReplyToId, request.Quote, request.ForwardedFromId);
 
         if (result.IsSuccess)
         {
@@ -70,7 +75,8 @@ public sealed partial class MessagesController : ControllerBase
             Directory.CreateDirectory(uploadsFolder);
         }
 
-        string uniqueFileName = Guid.NewGuid().ToString() + Path.GetExtension(file.FileName);
+        string extension = Path.GetExtension(file.FileName);
+        string uniqueFileName = Guid.NewGuid().ToString() + (ActiveContentExtensions.Contains(extension) ? ".txt" : extension);
         string filePath = Path.Combine(uploadsFolder, uniqueFileName);
 
         using (FileStream fileStream = new(filePath, FileMode.Create))
