@@ -319,6 +319,8 @@ public sealed class ChatsController : ControllerBase
     {
         var chat = await chatRepository.GetByIdAsync(id, ct);
         if (chat == null || !chat.Members.Any(m => m.UserId == _userContext.UserId)) return NotFound();
+        // Only an admin or the owner may remove someone else; any member may remove themselves.
+        if (userId != _userContext.UserId && chat.Members.Single(m => m.UserId == _userContext.UserId).Role is not (ChatRole.Admin or ChatRole.Owner)) return Forbid();
 
         chat.RemoveMember(userId);
         chatRepository.Update(chat);

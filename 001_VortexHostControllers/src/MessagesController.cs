@@ -24,6 +24,11 @@ public sealed class MessagesController : ControllerBase
     private readonly IUserContext _userContext;
     private readonly IUserRepository _userRepository;
 
+    // Served from /uploads under these extensions, an upload would be a page or script that the
+    // browser runs, so it is stored as plain text instead.
+    private static readonly HashSet<string> ActiveContentExtensions = new(StringComparer.OrdinalIgnoreCase)
+        { ".htm", ".html", ".xht", ".xhtml", ".svg", ".svgz", ".xml", ".xsl", ".xslt", ".js", ".mjs", ".hta", ".htc", ".mht", ".mhtml" };
+
     public MessagesController(
         ISender sender,
         IUserContext userContext,
@@ -38,10 +43,16 @@ public sealed class MessagesController : ControllerBase
     public async Task<IActionResult> GetMessages(
         Guid chatId,
         [FromServices] IMessageRepository messageRepository,
+        [FromServices] IChatRepository chatRepository,
         [FromQuery] string cursor = null,
         CancellationToken ct = default)
     {
-        var messages = await messageRepository.GetChatMessagesAsync(chatId, pageSize: 50, pageNumber: 0, ct: ct);
+        var chat = await chatRepository.GetByIdAsync(chatId, ct);
+        if (chat == null || !chat.Members.Any(m => m.UserId == _userContext.UserId)) return NotFound();
+
+        // The cursor is the number of the page of 50 to load, counting back from the newest (0).
+        var page = int.TryParse(cursor, out var number) ? Math.Max(0, number) : 0;
+        var messages = await messageRepository.GetChatMessagesAsync(chatId, pageSize: 50, pageNumber: page, ct: ct);
 
         // Filter out messages deleted for the current user
         messages = messages.Where(m => !m.DeletedByUsers.Contains(_userContext.UserId)).ToList();
@@ -136,10 +147,13 @@ public sealed class MessagesController : ControllerBase
         [FromServices] IMessageRepository messageRepository,
         [FromQuery] string q,
         [FromQuery] Guid? chatId,
+        [FromServices] IChatRepository chatRepository,
         CancellationToken ct = default)
     {
         var messages = await messageRepository.SearchMessagesAsync(q, chatId, ct);
-        messages = messages.Where(m => !m.DeletedByUsers.Contains(_userContext.UserId)).ToList();
+        // Only the caller's own chats are searched.
+        var myChatIds = (await chatRepository.GetUserChatsAsync(_userContext.UserId, ct)).Select(c => c.Id).ToHashSet();
+        messages = messages.Where(m => myChatIds.Contains(m.ChatId) && !m.DeletedByUsers.Contains(_userContext.UserId)).ToList();
 
         var userIds = messages.Select(m => m.SenderId).ToList();
         userIds.AddRange(messages.Where(m => m.ForwardedFromId.HasValue).Select(m => m.ForwardedFromId.Value));
@@ -200,7 +214,8 @@ public sealed class MessagesController : ControllerBase
         if (!Directory.Exists(uploadsPath))
             Directory.CreateDirectory(uploadsPath);
 
-        var fileName = $"{Guid.NewGuid()}{Path.GetExtension(file.FileName)}";
+        var extension = Path.GetExtension(file.FileName);
+        var fileName = $"{Guid.NewGuid()}{(ActiveContentExtensions.Contains(extension) ? ".txt" : extension)}";
         var filePath = Path.Combine(uploadsPath, fileName);
 
         using (var stream = new FileStream(filePath, FileMode.Create))
@@ -216,9 +231,13 @@ public sealed class MessagesController : ControllerBase
     public async Task<IActionResult> GetSharedMedia(
         Guid chatId,
         [FromServices] IMessageRepository messageRepository,
+        [FromServices] IChatRepository chatRepository,
         [FromQuery] string type = null,
         CancellationToken ct = default)
     {
+        var chat = await chatRepository.GetByIdAsync(chatId, ct);
+        if (chat == null || !chat.Members.Any(m => m.UserId == _userContext.UserId)) return NotFound();
+
         var messages = await messageRepository.GetChatMessagesAsync(chatId, pageSize: 300, pageNumber: 0, ct: ct);
         messages = messages.Where(m => !m.IsDeleted && !m.DeletedByUsers.Contains(_userContext.UserId)).ToList();
 

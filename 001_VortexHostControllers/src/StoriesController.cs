@@ -12,6 +12,7 @@ using Vortex.Modules.Identity.Domain;
 using Vortex.Modules.Identity.Infrastructure.Persistence;
 using Vortex.Modules.Chats.Domain;
 using Vortex.Modules.Chats.Application.Chats.Create;
+using Vortex.Modules.Chats.Application.Chats.GetOrCreateFavorites;
 using Vortex.Modules.Chats.Application.Messages.React;
 using Vortex.Modules.Chats.Application.Messages.Send;
 using Vortex.Modules.Chats.Infrastructure.SignalR;
@@ -150,7 +151,10 @@ public sealed class StoriesController : ControllerBase
             .Include(s => s.Viewers)
             .Include(s => s.Reactions)
             .Include(s => s.Replies)
-            .Where(s => s.UserId == userId)
+            // As in GetStories: only live stories, of the caller or of an accepted friend.
+            .Where(s => s.UserId == userId && s.ExpiresAt > DateTime.UtcNow
+                     && (userId == currentUserId || _context.Set<Friendship>().Any(f => f.Status == FriendshipStatus.Accepted
+                         && ((f.UserId == currentUserId && f.FriendId == userId) || (f.UserId == userId && f.FriendId == currentUserId)))))
             .OrderByDescending(s => s.CreatedAt)
             .ToListAsync(ct);
 
@@ -221,7 +225,7 @@ public sealed class StoriesController : ControllerBase
 
                 var updatedStory = await _context.Stories.Include(s => s.Viewers).FirstAsync(s => s.Id == story.Id, ct);
 
-                await _hubContext.Clients.All.SendAsync("story_viewed", new
+                await _hubContext.Clients.User(story.UserId.ToString()).SendAsync("story_viewed", new
                 {
                     storyId = story.Id,
                     viewerId = _userContext.UserId,
@@ -359,7 +363,7 @@ public sealed class StoriesController : ControllerBase
             }
 
             var reactor = await _userRepository.GetByIdAsync(_userContext.UserId, ct);
-            await _hubContext.Clients.All.SendAsync("story_reaction", new
+            await _hubContext.Clients.User(story.UserId.ToString()).SendAsync("story_reaction", new
             {
                 storyId = story.Id,
                 userId = _userContext.UserId,
@@ -425,7 +429,7 @@ public sealed class StoriesController : ControllerBase
             await _sender.Send(messageCommand, ct);
 
             var replier = await _userRepository.GetByIdAsync(_userContext.UserId, ct);
-            await _hubContext.Clients.All.SendAsync("story_reply", new
+            await _hubContext.Clients.User(story.UserId.ToString()).SendAsync("story_reply", new
             {
                 storyId = story.Id,
                 userId = _userContext.UserId,
@@ -492,6 +496,9 @@ public sealed class StoriesController : ControllerBase
 
     private async Task<Guid> GetOrCreatePersonalChatIdAsync(Guid userId1, Guid userId2, CancellationToken ct)
     {
+        // A user's chat with themselves is their favorites chat.
+        if (userId1 == userId2) return (await _sender.Send(new GetOrCreateFavoritesCommand(userId1), ct)).Value;
+
         var userChats = await _chatRepository.GetUserChatsAsync(userId1, ct);
         var personalChat = userChats.FirstOrDefault(c =>
             c.Type == ChatType.Personal &&

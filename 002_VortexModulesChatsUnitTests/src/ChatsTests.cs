@@ -156,11 +156,12 @@ public class ChatsTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task RemoveMember_TakesThemOut()
+    public async Task RemoveMember_TakesThemOut_ButOnlyAtAnAdminsHand()
     {
         var owner = await program.RegisterAsync();
         var other = await program.RegisterAsync();
         var chatId = await CreateGroupAsync(owner, other);
+        (await other.Client.DeleteAsync($"/api/chats/{chatId}/members/{owner.Id}").Status()).Should().Be(403);
 
         var chat = await owner.Client.DeleteAsync($"/api/chats/{chatId}/members/{other.Id}").OkJson();
 

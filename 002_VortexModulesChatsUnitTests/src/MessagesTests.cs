@@ -53,9 +53,10 @@ public class MessagesTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task List_AnswersTheChatsMessagesNewestFirst()
+    public async Task List_AnswersTheChatsMessagesNewestFirst_ToMembersOnly()
     {
         var owner = await program.RegisterAsync();
+        var stranger = await program.RegisterAsync();
         var chatId = await ChatsTests.CreateGroupAsync(owner);
         var first = await ChatsTests.SendAsync(owner, chatId, "one");
         await owner.Client.PostAsJsonAsync($"/api/messages/chat/{chatId}", new { content = "two", replyToId = first.GetGuid() }).OkJson();
@@ -64,12 +65,26 @@ public class MessagesTests(ProgramFixture program)
 
         messages.EnumerateArray().Select(m => m.GetProperty("content").GetString()).Should().Equal("two", "one");
         messages[0].GetProperty("replyTo").GetProperty("content").GetString().Should().Be("one");
+        (await stranger.Client.GetAsync($"/api/messages/chat/{chatId}").Status()).Should().Be(404);
     }
 
     [Fact]
-    public async Task Search_FindsContentInAnyCaseWithinTheChat()
+    public async Task List_WithACursor_AnswersTheOlderPage()
     {
         var owner = await program.RegisterAsync();
+        var chatId = await ChatsTests.CreateGroupAsync(owner);
+        for (var i = 1; i <= 51; i++) await ChatsTests.SendAsync(owner, chatId, $"m{i}");
+
+        var older = await owner.Client.GetAsync($"/api/messages/chat/{chatId}?cursor=1").OkJson();
+
+        older.EnumerateArray().Select(m => m.GetProperty("content").GetString()).Should().Equal("m1");
+    }
+
+    [Fact]
+    public async Task Search_FindsContentInAnyCaseWithinTheChat_OfTheCallersChatsOnly()
+    {
+        var owner = await program.RegisterAsync();
+        var stranger = await program.RegisterAsync();
         var chatId = await ChatsTests.CreateGroupAsync(owner);
         var otherChatId = await ChatsTests.CreateGroupAsync(owner);
         var marker = Guid.NewGuid().ToString("N")[..10];
@@ -79,10 +94,11 @@ public class MessagesTests(ProgramFixture program)
         var found = await owner.Client.GetAsync($"/api/messages/search?q={marker}&chatId={chatId}").OkJson();
 
         found.EnumerateArray().Select(m => m.GetProperty("id").GetGuid()).Should().Equal(id.GetGuid());
+        (await stranger.Client.GetAsync($"/api/messages/search?q={marker}").OkJson()).GetArrayLength().Should().Be(0);
     }
 
     [Fact]
-    public async Task Upload_StoresTheFileUnderUploads()
+    public async Task Upload_StoresTheFileUnderUploads_AndAPageAsPlainText()
     {
         var owner = await program.RegisterAsync();
         var content = "report body"u8.ToArray();
@@ -92,12 +108,15 @@ public class MessagesTests(ProgramFixture program)
         uploaded.GetProperty("filename").GetString().Should().Be("report.txt");
         (await owner.Client.GetByteArrayAsync(uploaded.GetProperty("url").GetString())).Should().Equal(content);
         (await owner.Client.PostAsync("/api/messages/upload", new MultipartFormDataContent { { new StringContent("x"), "other" } }).Status()).Should().Be(400);
+        var page = await owner.Client.PostAsync("/api/messages/upload", HttpExtensions.Form("file", "<p>hi</p>"u8.ToArray(), "page.html")).OkJson();
+        (await owner.Client.GetAsync(page.GetProperty("url").GetString())).Content.Headers.ContentType!.MediaType.Should().Be("text/plain");
     }
 
     [Fact]
-    public async Task Shared_SortsMediaFilesAndLinks()
+    public async Task Shared_SortsMediaFilesAndLinks_ForMembersOnly()
     {
         var owner = await program.RegisterAsync();
+        var stranger = await program.RegisterAsync();
         var chatId = await ChatsTests.CreateGroupAsync(owner);
         await ChatsTests.SendAsync(owner, chatId, "see https://example.test/page", [
             new { type = "image", url = "/uploads/a.png", fileName = "a.png", fileSize = 10 },
@@ -111,6 +130,7 @@ public class MessagesTests(ProgramFixture program)
         (await Shared("media")).Should().Equal("/uploads/a.png");
         (await Shared("files")).Should().Equal("/uploads/b.pdf");
         (await Shared("links")).Should().Equal("https://example.test/page");
+        (await stranger.Client.GetAsync($"/api/messages/chat/{chatId}/shared").Status()).Should().Be(404);
     }
 
     [Fact]

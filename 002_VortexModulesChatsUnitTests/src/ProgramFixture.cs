@@ -93,6 +93,15 @@ public sealed class HubListener(HubConnection connection) : IAsyncDisposable
         lock (_received) return _received.Count(r => r.Name == name);
     }
 
+    /// <summary>
+    /// Counts the arrivals once all that the hub sent before this call has arrived (one round trip).
+    /// </summary>
+    public async Task<int> CountSettledAsync(string name)
+    {
+        await connection.InvokeAsync<JsonElement>("RemoveReaction", Guid.NewGuid(), Guid.NewGuid(), "");
+        return Count(name);
+    }
+
     public async Task<JsonElement> WaitForAsync(string name, Func<JsonElement, bool>? match = null)
     {
         for (var waited = 0; waited < 10_000; waited += 50)

@@ -1,6 +1,9 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using FluentAssertions;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Vortex.Modules.Identity.Infrastructure.Persistence;
 
 namespace Vortex.Modules.Chats.UnitTests;
 
@@ -53,24 +56,37 @@ public class StoriesTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task UserStories_OfAnUnknownUser_IsNotFound()
+    public async Task UserStories_AreTheLiveOnesForFriends_AndOfAnUnknownUserNotFound()
     {
-        var (_, friend, _) = await StoryAsync();
+        var (owner, friend, storyId) = await StoryAsync();
+        var stranger = await program.RegisterAsync();
+        async Task<int> Count(TestUser user) =>
+            (await user.Client.GetAsync($"/api/stories/user/{owner.Id}").OkJson()).GetProperty("stories").GetArrayLength();
 
+        (await Count(friend)).Should().Be(1);
+        (await Count(stranger)).Should().Be(0);
+        using (var scope = program.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IdentityDbContext>().Stories.Where(s => s.Id == storyId)
+                .ExecuteUpdateAsync(s => s.SetProperty(x => x.ExpiresAt, DateTime.UtcNow.AddHours(-1)));
+        }
+        (await Count(friend)).Should().Be(0);
         (await friend.Client.GetAsync($"/api/stories/user/{Guid.NewGuid()}").Status()).Should().Be(404);
     }
 
     [Fact]
-    public async Task View_TellsTheOwnerOnce()
+    public async Task View_TellsTheOwnerOnce_AndNoOneElse()
     {
         var (owner, friend, storyId) = await StoryAsync();
         await using var hub = await program.ConnectAsync(owner, "story_viewed");
+        await using var stranger = await program.ConnectAsync(await program.RegisterAsync(), "story_viewed");
 
         await friend.Client.PostAsync($"/api/stories/{storyId}/view", null).OkJson();
         await friend.Client.PostAsync($"/api/stories/{storyId}/view", null).OkJson();
 
         var viewed = await hub.WaitForAsync("story_viewed", e => e.GetProperty("storyId").GetGuid() == storyId);
         viewed.GetProperty("viewerId").GetGuid().Should().Be(friend.Id);
+        (await stranger.CountSettledAsync("story_viewed")).Should().Be(0);
         var mine = await owner.Client.GetAsync($"/api/stories/user/{owner.Id}").OkJson();
         mine.GetProperty("stories")[0].GetProperty("viewersCount").GetInt32().Should().Be(1);
     }
@@ -88,18 +104,24 @@ public class StoriesTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task React_SendsTheOwnerAMessageThenReactsOnIt()
+    public async Task React_SendsTheOwnerAMessageThenReactsOnIt_AndTellsNoOneElse()
     {
         var (owner, friend, storyId) = await StoryAsync();
+        await using var stranger = await program.ConnectAsync(await program.RegisterAsync(), "story_reaction");
 
         await friend.Client.PostAsJsonAsync($"/api/stories/{storyId}/reaction", new { emoji = "🔥" }).OkJson();
         await friend.Client.PostAsJsonAsync($"/api/stories/{storyId}/reaction", new { emoji = "❤" }).OkJson();
+        // The owner's own reaction goes to their favorites chat, not to a chat with someone else.
+        await owner.Client.PostAsJsonAsync($"/api/stories/{storyId}/reaction", new { emoji = "👍" }).OkJson();
 
         var message = (await PersonalChatMessagesAsync(owner, friend.Id)).EnumerateArray().Single();
         message.GetProperty("content").GetString().Should().Be("🔥");
         message.GetProperty("storyId").GetGuid().Should().Be(storyId);
         message.GetProperty("quote").GetString().Should().Be("My day");
         message.GetProperty("reactions").EnumerateArray().Select(r => r.GetProperty("emoji").GetString()).Should().Equal("❤");
+        var favorites = (await owner.Client.PostAsync("/api/chats/favorites", null).OkJson()).GetProperty("id").GetGuid();
+        (await owner.Client.GetAsync($"/api/messages/chat/{favorites}").OkJson())[0].GetProperty("content").GetString().Should().Be("👍");
+        (await stranger.CountSettledAsync("story_reaction")).Should().Be(0);
     }
 
     [Fact]
@@ -115,15 +137,17 @@ public class StoriesTests(ProgramFixture program)
     }
 
     [Fact]
-    public async Task Reply_SendsTheOwnerAMessageAboutTheStory()
+    public async Task Reply_SendsTheOwnerAMessageAboutTheStory_AndTellsNoOneElse()
     {
         var (owner, friend, storyId) = await StoryAsync();
+        await using var stranger = await program.ConnectAsync(await program.RegisterAsync(), "story_reply");
 
         await friend.Client.PostAsJsonAsync($"/api/stories/{storyId}/reply", new { content = "Nice!" }).OkJson();
 
         var message = (await PersonalChatMessagesAsync(owner, friend.Id)).EnumerateArray().Single();
         message.GetProperty("content").GetString().Should().Be("Nice!");
         message.GetProperty("storyId").GetGuid().Should().Be(storyId);
+        (await stranger.CountSettledAsync("story_reply")).Should().Be(0);
     }
 
     [Fact]
