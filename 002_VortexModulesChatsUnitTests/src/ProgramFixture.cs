@@ -57,9 +57,9 @@ public sealed class ProgramFixture : WebApplicationFactory<Program>
             connection.On<JsonElement>(name, payload => listener.Receive(name, payload));
         }
         await connection.StartAsync();
-        // The hub answers a call only after its OnConnectedAsync, so this round trip (a reaction
-        // to no message, which changes nothing) returns once the connection is in its chats' groups.
-        await connection.InvokeAsync<JsonElement>("RemoveReaction", Guid.NewGuid(), Guid.NewGuid(), "");
+        // The hub answers a call only after its OnConnectedAsync, so this returns once the
+        // connection is in its chats' groups.
+        await listener.SettleAsync();
         return listener;
     }
 
@@ -94,11 +94,14 @@ public sealed class HubListener(HubConnection connection) : IAsyncDisposable
     }
 
     /// <summary>
-    /// Counts the arrivals once all that the hub sent before this call has arrived (one round trip).
+    /// One round trip (a reaction to no message, which changes nothing): it returns once all that
+    /// the hub sent before it has arrived.
     /// </summary>
+    public Task SettleAsync() => connection.InvokeAsync<JsonElement>("RemoveReaction", Guid.NewGuid(), Guid.NewGuid(), "");
+
     public async Task<int> CountSettledAsync(string name)
     {
-        await connection.InvokeAsync<JsonElement>("RemoveReaction", Guid.NewGuid(), Guid.NewGuid(), "");
+        await SettleAsync();
         return Count(name);
     }
 
