@@ -300,7 +300,7 @@ public sealed class ChatsController : ControllerBase
 
         foreach (var userId in request.UserIds)
         {
-            chat.AddMember(userId, "member");
+            chat.AddMember(userId, ChatRole.Member);
         }
 
         chatRepository.Update(chat);
@@ -421,7 +421,7 @@ public sealed class ChatsController : ControllerBase
         }
         catch (Exception ex)
         {
-            return StatusCode(500, $"Error processing image: {ex.Message}");
+            return StatusCode(StatusCodes.Status500InternalServerError, $"Error processing image: {ex.Message}");
         }
 
         var url = $"/uploads/avatars/{fileName}";

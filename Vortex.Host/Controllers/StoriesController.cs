@@ -80,7 +80,7 @@ public sealed class StoriesController : ControllerBase
 
         var result = new List<object>();
         var userIds = groups.Select(g => g.Key).ToList();
-        var userMap = new Dictionary<Guid, dynamic>();
+        var userMap = new Dictionary<Guid, User>();
         foreach (var uid in userIds)
         {
             var u = await _userRepository.GetByIdAsync(uid, ct);
@@ -124,7 +124,7 @@ public sealed class StoriesController : ControllerBase
         var finalResult = result.OrderBy(r =>
         {
             var m = r as dynamic;
-            var u = m.user as dynamic;
+            var u = m.user;
             return (Guid)u.Id == currentUserId ? 0 : 1;
         }).ToList();
 
@@ -253,7 +253,7 @@ public sealed class StoriesController : ControllerBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "ViewStory error");
-            return StatusCode(500, ex.Message);
+            return StatusCode(StatusCodes.Status500InternalServerError, ex.Message);
         }
     }
 
@@ -380,7 +380,7 @@ public sealed class StoriesController : ControllerBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "AddReaction error");
-            return StatusCode(500, ex.Message);
+            return StatusCode(StatusCodes.Status500InternalServerError, ex.Message);
         }
     }
 
@@ -446,7 +446,7 @@ public sealed class StoriesController : ControllerBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "AddReply error");
-            return StatusCode(500, ex.Message);
+            return StatusCode(StatusCodes.Status500InternalServerError, ex.Message);
         }
     }
 

@@ -183,7 +183,7 @@ public sealed class UsersController : ControllerBase
         }
         catch (Exception ex)
         {
-            return StatusCode(500, "Error processing image: " + ex.Message);
+            return StatusCode(StatusCodes.Status500InternalServerError, "Error processing image: " + ex.Message);
         }
 
         var avatarUrl = "/uploads/avatars/" + fileName;

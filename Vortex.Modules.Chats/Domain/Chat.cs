@@ -61,7 +61,7 @@ public sealed class Chat : AggregateRoot<Guid>
     /// Adding a user who is already a member is a no-op and raises no event, so repeated calls
     /// never duplicate rows or notifications.
     /// </summary>
-    public void AddMember(Guid userId, string role = "member")
+    public void AddMember(Guid userId, string role = ChatRole.Member)
     {
         if (_members.Any(m => m.UserId == userId)) return;
         
@@ -98,7 +98,7 @@ public sealed class ChatMember : Entity<Guid>
     /// <summary>
     /// The role defaults to "member" so a materialised row never has a null role.
     /// </summary>
-    private ChatMember() : base(Guid.Empty) { Role = "member"; } // EF Core
+    private ChatMember() : base(Guid.Empty) { Role = ChatRole.Member; } // EF Core
 
     internal ChatMember(Guid chatId, Guid userId, string role) : base(Guid.NewGuid())
     {
